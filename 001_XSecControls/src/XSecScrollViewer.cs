@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace XSecControls
+{
+    public class XSecScrollViewer : ScrollViewer
+    {
+        static XSecScrollViewer()
+        {
+            // Uses the theme style keyed by this type, not ScrollViewer's.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(XSecScrollViewer), new FrameworkPropertyMetadata(typeof(XSecScrollViewer)));
+        }
+
+        public Brush ScrollBarThumbColor { get; set; } = new SolidColorBrush(Color.FromRgb(102, 102, 102));
+
+        /// <summary>
+        /// Registered as ScrollBarThumbColor; XAML and bindings use that name, not the field's.
+        /// </summary>
+        public static readonly DependencyProperty ScrollThumbColorProperty =
+            DependencyProperty.Register("ScrollBarThumbColor",
+            typeof(Brush), typeof(XSecScrollViewer),
+            new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(102, 102, 102)), FrameworkPropertyMetadataOptions.AffectsRender));
+    }
+}

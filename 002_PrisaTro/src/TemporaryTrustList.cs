@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Windows;
+
+
+using PrisaTro;
+
+namespace PrisaTro
+{
+    /// <summary>
+    /// A process-wide list of file paths, held only in memory and shared by every user of the
+    /// class.
+    /// </summary>
+    public static class TemporaryTrustList
+    {
+        public static List<string> FilePath = new List<string>();
+    }
+}
