@@ -11,13 +11,13 @@ namespace PrisaTro
     public partial class AboutPage : Page
     {
         /// <summary>
-        /// The version label binds to VersionInfo.BeldaLinVersionInfo, which App startup fills
+        /// The version label binds to VersionInfo.XSecVersionInfo, which App startup fills
         /// before any page is shown.
         /// </summary>
         public AboutPage()
         {
             InitializeComponent();
-            TbAboutProductVer.DataContext = VersionInfo.BeldaLinVersionInfo;
+            TbAboutProductVer.DataContext = VersionInfo.XSecVersionInfo;
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Security.Policy;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
-using BeldaLinShared.Utilities;
+using XSecShared.Utilities;
 using System.IO.Packaging;
 
 namespace PrisaTro
@@ -97,7 +97,7 @@ namespace PrisaTro
             try
             {
                 langRd = new ResourceDictionary();
-                langRd.Source = new Uri("Languages\\" + Settings.BeldaLinSettings.Common.Language + ".xaml", UriKind.Relative);
+                langRd.Source = new Uri("Languages\\" + Settings.XSecSettings.Common.Language + ".xaml", UriKind.Relative);
             }
             catch (Exception)
             {

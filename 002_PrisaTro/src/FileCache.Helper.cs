@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PrisaTro.Models;
-using BeldaLinShared.Utilities;
+using XSecShared.Utilities;
 
 namespace PrisaTro
 {

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using PrisaTro.Models;
-using BeldaLinShared.Utilities;
+using XSecShared.Utilities;
 
 namespace PrisaTro
 {
@@ -41,7 +41,7 @@ namespace PrisaTro
         /// The detail is dropped if no summary with this guid is in the database when the action
         /// runs. Content is stored as JSON, and the executor's next flush saves it.
         /// </summary>
-        public static void EnqueueNewEventDetailsTask(DateTime dateTime, string guid, LogEventDetailType type, object content)
+        public static void EnqueueNewEventDetailsTask(DateTime dateTime, string guid, LogType type, object content)
         {
             queue.Enqueue(() =>
             {

@@ -3,9 +3,9 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using BeldaLinShared;
-using BeldaLinShared.EngineInterop;
-using BeldaLinShared.Utilities;
+using XSecShared;
+using XSecShared.EngineInterop;
+using XSecShared.Utilities;
 
 namespace PrisaTro
 {

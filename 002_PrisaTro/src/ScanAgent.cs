@@ -5,10 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using BeldaLinShared;
-using BeldaLinShared.Engine;
-using BeldaLinShared.EngineInterop;
-using BeldaLinShared.EngineInterop.RisingAntivirusEngineInterop;
+using XSecShared;
+using XSecShared.Engine;
+using XSecShared.EngineInterop;
+using XSecShared.EngineInterop.RisingAntivirusEngineInterop;
 
 namespace PrisaTro
 {
@@ -120,7 +120,7 @@ namespace PrisaTro
             {
                 engineConfigs[i] = new EngineConfig();
                 engineConfigs[i].BeldaLinAntivirusEngineConfig = new BeldaLinAntivirusEngineConfig();
-                engineConfigs[i].BeldaLinAntivirusEngineConfig.HeurEngineLevel = ScanInfo.scanInfo.Engine_BeldaLinHeurScan == true ? 1 : 0;
+                engineConfigs[i].BeldaLinAntivirusEngineConfig.HeurEngineLevel = ScanInfo.scanInfo.Engine_XSecHeurScan == true ? 1 : 0;
                 engineConfigs[i].BeldaLinCloudEngineConfig = new BeldaLinCloudEngineConfig();
                 if (ScanInfo.scanInfo.Engine_RavGenericScan)
                 {
@@ -156,14 +156,14 @@ namespace PrisaTro
             ScanInfo.scanInfo.Type = type;
             ScanInfo.scanInfo.ScanTarget = targetPath;
             ScanInfo.scanInfo.ScanProgressState = (int)ScanProgressState.Waiting;
-            ScanInfo.scanInfo.Engine_BeldaLinHeurScan = Settings.BeldaLinSettings.Engine.BeldaLinHeurScan;
-            ScanInfo.scanInfo.Engine_RavGenericScan = Settings.BeldaLinSettings.Engine.RavGenericScan;
-            ScanInfo.scanInfo.Engine_RavCloudScan = Settings.BeldaLinSettings.Engine.RavCloudScan;
-            ScanInfo.scanInfo.Scan_Log = Settings.BeldaLinSettings.Scan.Log;
-            ScanInfo.scanInfo.Scan_BackupBeforeResolve = Settings.BeldaLinSettings.Scan.BackupBeforeResolve;
-            ScanInfo.scanInfo.Scan_DefaultAction = Settings.BeldaLinSettings.Scan.DefaultAction;
-            ScanInfo.scanInfo.ProgramVersion = VersionInfo.BeldaLinVersionInfo.ProgramVer;
-            ScanInfo.scanInfo.RisingVirusDBVersion = VersionInfo.BeldaLinVersionInfo.RisingVirusDBVer;
+            ScanInfo.scanInfo.Engine_XSecHeurScan = Settings.XSecSettings.Engine.XSecHeurScan;
+            ScanInfo.scanInfo.Engine_RavGenericScan = Settings.XSecSettings.Engine.RavGenericScan;
+            ScanInfo.scanInfo.Engine_RavCloudScan = Settings.XSecSettings.Engine.RavCloudScan;
+            ScanInfo.scanInfo.Scan_Log = Settings.XSecSettings.Scan.Log;
+            ScanInfo.scanInfo.Scan_BackupBeforeResolve = Settings.XSecSettings.Scan.BackupBeforeResolve;
+            ScanInfo.scanInfo.Scan_DefaultAction = Settings.XSecSettings.Scan.DefaultAction;
+            ScanInfo.scanInfo.ProgramVersion = VersionInfo.XSecVersionInfo.ProgramVer;
+            ScanInfo.scanInfo.RisingVirusDBVersion = VersionInfo.XSecVersionInfo.RisingVirusDBVer;
 
             // The guid is set before the switch because the log entries below are keyed by it.
             ScanInfo.scanInfo.ScanGuid = Guid.NewGuid().ToString();
@@ -238,7 +238,7 @@ namespace PrisaTro
             SetLastScanTimeEvent?.Invoke(null, null);
             if (info.Scan_Log)
             {
-                LogsHelper.EnqueueNewEventDetailsTask(info.StartTime, info.ScanGuid, LogEventDetailType.Scan_Start, info);
+                LogsHelper.EnqueueNewEventDetailsTask(info.StartTime, info.ScanGuid, LogType.ScanInformation, info);
             }
 
             // count counts top-level targets whose search has ended; workers stop once it equals
@@ -346,7 +346,7 @@ namespace PrisaTro
                                 }
                                 if (info.Scan_Log)
                                 {
-                                    LogsHelper.EnqueueNewEventDetailsTask(DateTime.Now, info.ScanGuid, LogEventDetailType.Scan_Detect, threat);
+                                    LogsHelper.EnqueueNewEventDetailsTask(DateTime.Now, info.ScanGuid, LogType.ThreatDetected, threat);
                                 }
                             }
 

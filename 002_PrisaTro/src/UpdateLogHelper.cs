@@ -2,6 +2,13 @@ using System;
 
 namespace PrisaTro
 {
+    public enum UpdateLogSeverity
+    {
+        Info,
+        Warning,
+        Error
+    }
+
     #region 自动更新日志类 UpdateLogHelper
 
     /// <summary>

@@ -33,6 +33,19 @@ namespace PrisaTro
     }
     #endregion
 
+    /// <summary>
+    /// The stages of an update; each name is a key of the language files.
+    /// </summary>
+    public enum UpdateStage
+    {
+        UpdateStageIdle,
+        UpdateStageChecking,
+        UpdateStageDownloading,
+        UpdateStageUpToDate,
+        UpdateStageRestartRequired,
+        UpdateStageFailed
+    }
+
     #region 升级阶段信息类
     /// <summary>
     /// 升级阶段信息类
