@@ -279,8 +279,9 @@ namespace PrisaTro
                 tScanTask.Add(new Thread(() =>
                 {
                     // Workers can see an empty bag while the search is still adding, so they loop
-                    // on the target count too.
-                    while (count != info.ScanTarget.Length || targetList.Count != 0)
+                    // on the target count too. A stopped search may never complete that count, so
+                    // Stopped ends the loop as well.
+                    while ((count != info.ScanTarget.Length || targetList.Count != 0) && info.ScanProgressState != (int)ScanProgressState.Stopped)
                     {
                         while (info.ScanProgressState == (int)ScanProgressState.Paused)
                         {
@@ -525,8 +526,8 @@ namespace PrisaTro
             }
             catch (Exception) { }
 
-            // An early return on cancellation skips this increment, so workers may keep waiting
-            // until the state check stops them.
+            // An early return on cancellation skips this increment; workers then stop on the
+            // Stopped state instead.
             if (step == 0)
             {
                 lock (lockObj)
