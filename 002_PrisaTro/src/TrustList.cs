@@ -272,14 +272,22 @@ namespace PrisaTro
             int ImportRecordCount = 0; //导入记录条数
             // The chosen file is opened as a SQLite database. Each row goes through
             // AddFileTrustListItem, so stored hashes are used as they are, duplicates are not
-            // skipped, and only successful adds are counted.
-            using (var newDbContext = new TrustListDbContext("Data Source=" + importfilepath))
+            // skipped, and only successful adds are counted. A file that is not a trust list
+            // gives -1.
+            try
             {
-                foreach(var item in newDbContext.FileTrustTables)
+                using (var newDbContext = new TrustListDbContext("Data Source=" + importfilepath))
                 {
-                    if (await AddFileTrustListItem(item.FilePath, item.FileSHA1)) ImportRecordCount++;
+                    foreach(var item in newDbContext.FileTrustTables)
+                    {
+                        if (await AddFileTrustListItem(item.FilePath, item.FileSHA1)) ImportRecordCount++;
+                    }
+                    return ImportRecordCount;
                 }
-                return ImportRecordCount;
+            }
+            catch (Exception)
+            {
+                return -1;
             }
         }
 
