@@ -26,6 +26,8 @@ namespace PrisaTro.Tests
 
             Assert.True(FileUtil.GetSHA1HashFromFile(abc, ref sb));
             Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d", sb.ToString());
+            File.Delete(eicar);
+            File.Delete(abc);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace PrisaTro.Tests
     /// </summary>
     public class LanguageFileTests
     {
-        private static readonly string Src = Path.Combine(FindRoot(), "002_PrisaTro", "src");
+        internal static readonly string Src = Path.Combine(FindRoot(), "002_PrisaTro", "src");
 
         private static string FindRoot()
         {
