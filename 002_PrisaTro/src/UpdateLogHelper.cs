@@ -5,7 +5,6 @@ namespace PrisaTro
     public enum UpdateLogSeverity
     {
         Info,
-        Warning,
         Error
     }
 
