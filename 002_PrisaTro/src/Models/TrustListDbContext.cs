@@ -32,11 +32,13 @@ namespace PrisaTro.Models
 
         /// <summary>
         /// The path is read here, not in the constructor: TrustList creates its context before
-        /// TrustListPath is set.
+        /// TrustListPath is set. Without pooling each query and save closes the file, so saved
+        /// rows leave the write-ahead log for TrustList.db, which export copies alone, and an
+        /// imported file is released once read.
         /// </summary>
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseSqlite(_connectionString ?? "Data Source=" + TrustList.TrustListPath);
+            optionsBuilder.UseSqlite((_connectionString ?? "Data Source=" + TrustList.TrustListPath) + ";Pooling=False");
         }
     }
 }
