@@ -38,7 +38,10 @@ namespace PrisaTro
             foreach (LogsEventSetInfo oldItem in _logsEventSetsList)
                 oldItem.Dispose();
             _logsEventSetsList.Clear();
-            using (var reader=new  ReaderGuard(LogsHelper.DataBaseLock))
+            // LogsHelper's queue thread reads the same context under an upgradeable lock, which
+            // admits readers, and a DbContext serves one thread at a time: reads take the write
+            // lock.
+            using (new WriterGuard(LogsHelper.DataBaseLock))
             {
                 foreach (LogsSummary item in LogsHelper.Log.LogsSummaries)
                 {
@@ -133,7 +136,7 @@ namespace PrisaTro
             if (item is LogsEventSetInfo eventSet)
             {
                 string content = string.Empty;
-                using (var reader = new ReaderGuard(LogsHelper.DataBaseLock))
+                using (new WriterGuard(LogsHelper.DataBaseLock))
                 {
                     // Detail rows share the summary's Guid and are appended in the order the query
                     // returns them.
