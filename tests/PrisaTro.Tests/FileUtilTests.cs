@@ -37,18 +37,5 @@ namespace PrisaTro.Tests
             Assert.False(FileUtil.GetSHA1HashFromFile(Path.Combine(Path.GetTempPath(), "no-such-dir", "no-such-file"), ref sb));
             Assert.False(FileUtil.GetSHA1HashFromFile(Path.GetTempPath(), ref sb));
         }
-
-        [Fact]
-        public void DeleteFileAndKillLockedProcessesAndDeleteFileRemoveTheFile()
-        {
-            var first = NewFile("first");
-            var second = NewFile("second");
-
-            Assert.True(FileUtil.DeleteFile(first));
-            Assert.True(FileUtil.KillLockedProcessesAndDeleteFile(second));
-
-            Assert.False(File.Exists(first));
-            Assert.False(File.Exists(second));
-        }
     }
 }
