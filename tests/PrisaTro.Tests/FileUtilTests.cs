@@ -17,7 +17,7 @@ namespace PrisaTro.Tests
         [Fact]
         public void Sha1OfEicarIsTheValueScanComparesWith_AndAReusedBuilderHoldsOnlyTheLastHash()
         {
-            var eicar = NewFile(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            var eicar = NewFile(ProgramFixture.Eicar);
             var abc = NewFile("abc");
             StringBuilder sb = null;
 
