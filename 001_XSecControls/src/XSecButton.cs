@@ -23,9 +23,17 @@ namespace XSecControls
             typeof(bool), typeof(XSecButton),
             new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
-        public bool Highlight { get; set; }
+        public bool Highlight
+        {
+            get { return (bool)GetValue(HighlightProperty); }
+            set { SetValue(HighlightProperty, value); }
+        }
 
-        public Brush DisabledForeground { get; set; } = new SolidColorBrush(Color.FromRgb(0x4b, 0x59, 0x58));
+        public Brush DisabledForeground
+        {
+            get { return (Brush)GetValue(DisabledForegroundProperty); }
+            set { SetValue(DisabledForegroundProperty, value); }
+        }
 
         /// <summary>
         /// The metadata default brush is one instance shared by every XSecButton that leaves this
@@ -36,7 +44,11 @@ namespace XSecControls
             typeof(Brush), typeof(XSecButton),
             new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(0x4b, 0x59, 0x58)), FrameworkPropertyMetadataOptions.AffectsRender));
 
-        public Brush FocusedBackground { get; set; } = new SolidColorBrush(Color.FromRgb(0x00, 0x83, 0x8f));
+        public Brush FocusedBackground
+        {
+            get { return (Brush)GetValue(FocusedBackgroundProperty); }
+            set { SetValue(FocusedBackgroundProperty, value); }
+        }
 
         public static readonly DependencyProperty FocusedBackgroundProperty =
             DependencyProperty.Register(nameof(FocusedBackground),
@@ -44,14 +56,22 @@ namespace XSecControls
             new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(0x00, 0x83, 0x8f)), FrameworkPropertyMetadataOptions.AffectsRender));
 
 
-        public Brush PressedBackground { get; set; } = new SolidColorBrush(Color.FromRgb(0x00, 0x68, 0x68));
+        public Brush PressedBackground
+        {
+            get { return (Brush)GetValue(PressedBackgroundProperty); }
+            set { SetValue(PressedBackgroundProperty, value); }
+        }
 
         public static readonly DependencyProperty PressedBackgroundProperty =
             DependencyProperty.Register(nameof(PressedBackground),
             typeof(Brush), typeof(XSecButton),
             new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(0x00, 0x68, 0x68)), FrameworkPropertyMetadataOptions.AffectsRender));
 
-        public Brush DisabledBackground { get; set; } = Brushes.Transparent;
+        public Brush DisabledBackground
+        {
+            get { return (Brush)GetValue(DisabledBackgroundProperty); }
+            set { SetValue(DisabledBackgroundProperty, value); }
+        }
 
         /// <summary>
         /// Defaults to fully transparent rather than to a colour.

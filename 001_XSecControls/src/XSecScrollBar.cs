@@ -12,7 +12,11 @@ namespace XSecControls
             DefaultStyleKeyProperty.OverrideMetadata(typeof(XSecScrollBar), new FrameworkPropertyMetadata(typeof(XSecScrollBar)));
         }
 
-        public Brush ThumbColor { get; set; } = new SolidColorBrush(Color.FromRgb(102, 102, 102));
+        public Brush ThumbColor
+        {
+            get { return (Brush)GetValue(ThumbColorProperty); }
+            set { SetValue(ThumbColorProperty, value); }
+        }
 
         /// <summary>
         /// Default grey is 102 (0x66) on all three channels, a neutral mid grey.

@@ -12,7 +12,11 @@ namespace XSecControls
             DefaultStyleKeyProperty.OverrideMetadata(typeof(XSecScrollViewer), new FrameworkPropertyMetadata(typeof(XSecScrollViewer)));
         }
 
-        public Brush ScrollBarThumbColor { get; set; } = new SolidColorBrush(Color.FromRgb(102, 102, 102));
+        public Brush ScrollBarThumbColor
+        {
+            get { return (Brush)GetValue(ScrollThumbColorProperty); }
+            set { SetValue(ScrollThumbColorProperty, value); }
+        }
 
         /// <summary>
         /// Registered as ScrollBarThumbColor; XAML and bindings use that name, not the field's.
