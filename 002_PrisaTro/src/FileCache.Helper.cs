@@ -91,6 +91,12 @@ namespace PrisaTro
             }
             catch //文件过大或添加失败
             {
+                // The failed entry is dropped from the shared context, so no later save retries
+                // it.
+                using (new WriterGuard(App.FileCacheLock))
+                {
+                    fileCache.ChangeTracker.Clear();
+                }
                 return false;
             }
         }
@@ -103,7 +109,7 @@ namespace PrisaTro
             try
             {
                 fileCache.FileCacheTables.RemoveRange(fileCache.FileCacheTables.Where(i => i.FileSHA1 == fileSHA1));
-                using (var upgradeable = new UpgradeableGuard(App.TrustListLock))
+                using (var upgradeable = new UpgradeableGuard(App.FileCacheLock))
                 {
                     foreach (var item in ObjFileCacheList)
                     {
@@ -132,7 +138,7 @@ namespace PrisaTro
         }
 
         /// <summary>
-        /// Always returns true because failures are swallowed.
+        /// Returns false, with the list and the table left as they were, when the save fails.
         /// </summary>
         public static async Task<bool> RemoveAllFileCacheListItem()
         {
@@ -141,11 +147,18 @@ namespace PrisaTro
                 using (new WriterGuard(App.FileCacheLock))
                 {
                     fileCache.FileCacheTables.RemoveRange(fileCache.FileCacheTables);
-                    ObjFileCacheList.Clear();
                     await fileCache.SaveChangesAsync();
+                    ObjFileCacheList.Clear();
                 }
             }
-            catch { }
+            catch
+            {
+                using (new WriterGuard(App.FileCacheLock))
+                {
+                    fileCache.ChangeTracker.Clear();
+                }
+                return false;
+            }
             return true;
         }
 

@@ -229,8 +229,8 @@ namespace PrisaTro
                 }
                 TbxLogDetail.Clear();
                 // Rebuilding the list disposes the old items and reads the rows again after the
-                // delete.
-                Load();
+                // delete, of the type that the box still shows.
+                CmbLogType_SelectionChanged(CmbLogType, null);
             }
         }
 

@@ -34,8 +34,9 @@ namespace PrisaTro
 
         public static void Init()
         {
-            // Starts the single thread that runs queued actions.
-            new Thread(QueueExecuter).Start();
+            // Starts the single thread that runs queued actions, in the background so that it does
+            // not keep the process alive once the program closes.
+            new Thread(QueueExecuter) { IsBackground = true }.Start();
         }
         /// <summary>
         /// The detail is dropped if no summary with this guid is in the database when the action
@@ -134,7 +135,16 @@ namespace PrisaTro
                 {
                     using (new WriterGuard(DataBaseLock))
                     {
-                        Log.SaveChanges();
+                        try
+                        {
+                            Log.SaveChanges();
+                        }
+                        catch
+                        {
+                            // A failed flush is dropped, so it neither ends the thread nor fails
+                            // every later flush.
+                            Log.ChangeTracker.Clear();
+                        }
                     }
                     saveFlag = true;
                 }

@@ -258,8 +258,8 @@ namespace PrisaTro
         }
 
         /// <summary>
-        /// CloseAction 0 ends the whole process, since LogsHelper's queue thread does not end by
-        /// itself; 1 minimizes the window instead.
+        /// CloseAction 0 ends the whole process, with any other window still open; 1 minimizes the
+        /// window instead.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {

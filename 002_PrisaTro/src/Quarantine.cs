@@ -191,15 +191,15 @@ namespace PrisaTro
             try
             {
                 var mIv = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
-                var streamR = new FileStream(inFile, FileMode.Open, FileAccess.Read);
-                var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
+                using var streamR = new FileStream(inFile, FileMode.Open, FileAccess.Read);
+                using var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
                 streamW.SetLength(0);
                 var bytesIn = new byte[100];
                 long lTime = 0;
                 var lStreamSize = streamR.Length;
                 var lRead = 0;
                 var des = new DESCryptoServiceProvider(); //des加密服务提供者
-                var encStream =
+                using var encStream =
                     new CryptoStream(streamW, des.CreateEncryptor(sKey, mIv), CryptoStreamMode.Write); //声明一个加密数据流
 
                 while (lTime < lStreamSize)
@@ -225,15 +225,15 @@ namespace PrisaTro
             try
             {
                 var mIv = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
-                var streamR = new FileStream(inFile, FileMode.Open, FileAccess.Read);
-                var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
+                using var streamR = new FileStream(inFile, FileMode.Open, FileAccess.Read);
+                using var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
                 streamW.SetLength(0);
                 var bytesIn = new byte[100];
                 long lTime = 0;
                 var lStreamSize = streamR.Length;
                 var lRead = 0;
                 var des = new DESCryptoServiceProvider(); //des加密服务提供者
-                var encStream = new CryptoStream(streamW, des.CreateDecryptor(sKey, mIv), CryptoStreamMode.Write); //声明一个解密数据流
+                using var encStream = new CryptoStream(streamW, des.CreateDecryptor(sKey, mIv), CryptoStreamMode.Write); //声明一个解密数据流
 
                 while (lTime < lStreamSize)
                 {

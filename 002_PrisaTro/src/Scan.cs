@@ -137,7 +137,7 @@ namespace PrisaTro
                 return tmpResult;
             }
 
-            tmpResult = scanResult.FirstOrDefault(i => i.TargetVerdict == TargetVerdict.Malware || i.TargetVerdict == TargetVerdict.Unknown);
+            tmpResult = scanResult.FirstOrDefault(i => (i.TargetVerdict == TargetVerdict.Malware || i.TargetVerdict == TargetVerdict.Unknown) && i.Engine != string.Empty);
             if (tmpResult != null && tmpResult.Engine != string.Empty)
             {
                 return tmpResult;

@@ -297,12 +297,13 @@ namespace PrisaTro
             Settings.Set("Update", "Server", (string)CmbSettingUpdateServer.SelectedValue);
         }
         /// <summary>
-        /// Non-numeric or empty text is ignored, so a half-typed value keeps the previous period.
-        /// Parsed values are stored unchecked, including 0 and negative numbers.
+        /// Non-numeric or empty text, or more hours than a TimeSpan holds, is ignored, so a
+        /// half-typed value keeps the previous period. Other parsed values are stored unchecked,
+        /// including 0 and negative numbers.
         /// </summary>
         private void TbxSettingUpdateFreq_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (!int.TryParse(TbxSettingUpdateFreq.Text, out int value))
+            if (!int.TryParse(TbxSettingUpdateFreq.Text, out int value) || Math.Abs((long)value) > TimeSpan.MaxValue.TotalHours)
             {
                 return;
             }

@@ -127,6 +127,11 @@ namespace PrisaTro
             }
             catch
             {
+                // The failed row is dropped from the shared context, so no later save writes it.
+                using (new WriterGuard(App.TrustListLock))
+                {
+                    trustList.ChangeTracker.Clear();
+                }
                 return false;
             }
         }
@@ -222,10 +227,11 @@ namespace PrisaTro
                 using (var upgradeable = new UpgradeableGuard(App.TrustListLock))
                 {
                     // This query is deferred and runs again on each use (foreach, Count,
-                    // RemoveRange), so the file checks repeat each time. A file that exists but
-                    // cannot be hashed is kept.
+                    // RemoveRange), so the file checks repeat each time; they run here, on the rows
+                    // read, since the database cannot. A file that exists but cannot be hashed is
+                    // kept.
                     var removes =
-                        from i in trustList.FileTrustTables
+                        from i in trustList.FileTrustTables.AsEnumerable()
                         where
                             !File.Exists(i.FilePath) ||
                             (FileUtil.GetSHA1HashFromFile(i.FilePath, ref fileSHA1) &&

@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using PrisaTro.Models;
+using Microsoft.EntityFrameworkCore;
 using XSecShared;
+using XSecShared.Engine;
+using XSecShared.EngineInterop;
 using Xunit;
 using static PrisaTro.Tests.ProgramFixture;
 
@@ -78,6 +83,21 @@ namespace PrisaTro.Tests
             }
         }
 
+        /// <summary>
+        /// Reports Malware first with no engine name, then from another engine.
+        /// </summary>
+        private class UnnamedThenOtherEngine : IEngine
+        {
+            public Task<IEnumerable<ScanResult>> Scan(string file, TargetType targetType, int fileTypeIndex, EngineConfig config)
+            {
+                return Task.FromResult<IEnumerable<ScanResult>>(new[]
+                {
+                    new ScanResult { Target = file, TargetVerdict = TargetVerdict.Malware, ThreatName = "Test.Unnamed", Engine = "" },
+                    new ScanResult { Target = file, TargetVerdict = TargetVerdict.Malware, ThreatName = "Test.Other", Engine = "other" }
+                });
+            }
+        }
+
         [Fact]
         public async Task CachedVerdictIsUsedUntilTheCacheIsClearedAndTheSampleIsCleanWithoutTheRisingEngine()
         {
@@ -90,6 +110,17 @@ namespace PrisaTro.Tests
             Assert.Equal(TargetVerdict.Clean, (await Scan.ScanSingleFile(file, ScanAgent.engineConfigs[0])).TargetVerdict);
             Assert.Equal(0, FileCache.ReadFileCacheList());
 
+            var engine = new UnnamedThenOtherEngine();
+            ScanAgent.engines.Add(engine);
+            try
+            {
+                Assert.Equal("Test.Other", (await Scan.ScanSingleFile(file, ScanAgent.engineConfigs[0])).ThreatName);
+            }
+            finally
+            {
+                ScanAgent.engines.Remove(engine);
+            }
+
             Settings.Set("Engine", "RavGenericScan", 0);
             try
             {
@@ -100,6 +131,37 @@ namespace PrisaTro.Tests
             finally
             {
                 Settings.Set("Engine", "RavGenericScan", 1);
+            }
+        }
+
+        /// <summary>
+        /// A save that fails, here because the table is briefly renamed away, is not written by
+        /// the next one.
+        /// </summary>
+        [Fact]
+        public async Task FailedCacheEntryIsNotSavedWithTheNextOne()
+        {
+            using (var db = new FileCacheDbContext())
+            {
+                db.Database.ExecuteSqlRaw("ALTER TABLE FileCacheTables RENAME TO FileCacheTablesAway");
+                try
+                {
+                    Assert.False(await FileCache.AddFileCacheListItem("failed", "Test.Failed"));
+                }
+                finally
+                {
+                    db.Database.ExecuteSqlRaw("ALTER TABLE FileCacheTablesAway RENAME TO FileCacheTables");
+                }
+            }
+            try
+            {
+                Assert.True(await FileCache.AddFileCacheListItem("saved", "Test.Saved"));
+                Assert.Equal(1, FileCache.ReadFileCacheList());
+                Assert.Equal((null, "Test.Saved"), (FileCache.CheckFileCacheListItem("failed"), FileCache.CheckFileCacheListItem("saved")));
+            }
+            finally
+            {
+                await FileCache.RemoveAllFileCacheListItem();
             }
         }
     }

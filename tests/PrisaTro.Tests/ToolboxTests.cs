@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using PrisaTro.Models;
 using XSecShared.Utilities;
 using Xunit;
 using static PrisaTro.Tests.ProgramFixture;
@@ -77,6 +80,27 @@ namespace PrisaTro.Tests
                 .Select(i => JsonConvert.DeserializeObject<ThreatInfo>(i.Content).ThreatPath).Distinct().OrderBy(i => i));
         }
 
+        /// <summary>
+        /// A flush that fails, here because the details table is briefly renamed away, leaves the
+        /// queue logging what comes after it.
+        /// </summary>
+        [Fact]
+        public void FailedLogFlushDoesNotStopLogging()
+        {
+            var guid = new ScanRun(NewFile("log-flush.txt", "clean")).Finish();
+            WaitForLog(() => LogsHelper.Log.LogsDetails.Count(i => i.Guid == guid), i => i == 1);
+            using (var db = new LogDbContext())
+            {
+                db.Database.ExecuteSqlRaw("ALTER TABLE LogsDetails RENAME TO LogsDetailsAway");
+                LogsHelper.EnqueueNewEventDetailsTask(DateTime.Now, guid, LogType.ThreatDeleted, "failed");
+                Thread.Sleep(3000);
+                db.Database.ExecuteSqlRaw("ALTER TABLE LogsDetailsAway RENAME TO LogsDetails");
+            }
+            LogsHelper.EnqueueNewEventDetailsTask(DateTime.Now, guid, LogType.ThreatQuarantined, "saved");
+            Assert.Equal(new[] { LogType.ScanInformation, LogType.ThreatQuarantined },
+                WaitForLog(() => LogsHelper.Log.LogsDetails.Where(i => i.Guid == guid).Select(i => (LogType)i.Type).ToList(), i => i.Count > 1));
+        }
+
         [Fact]
         public async Task TrustListEntryIsAddedDeletedAndBroughtBackByImportingTheExport()
         {
@@ -94,6 +118,11 @@ namespace PrisaTro.Tests
                 Assert.Equal(1, await TrustList.ImportTrustList(export));
                 Assert.True(TrustList.CheckFileTrustListItem(file, sha1));
                 Assert.Equal(-1, await TrustList.ImportTrustList(NewFile("not-a-trust-list.txt", "text")));
+
+                File.Delete(file);
+                Assert.Equal(1, await TrustList.RemoveInvalidFileTrustListItem());
+                Assert.False(TrustList.CheckFileTrustListItem(file, sha1));
+                Assert.Equal(0, TrustList.ReadFileTrustList());
             }
             finally
             {
