@@ -13,7 +13,7 @@ namespace PrisaTro.Tests
     /// </summary>
     public class LanguageFileTests
     {
-        internal static readonly string Src = Path.Combine(FindRoot(), "002_PrisaTro", "src");
+        internal static readonly string Src = Path.Combine(FindRoot(), "PrisaTro");
 
         private static string FindRoot()
         {
