@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
-
-
-using PrisaTro;
 
 namespace PrisaTro
 {

@@ -30,13 +30,3 @@ namespace PrisaTro
         }
     }
 }
-
-namespace System.Windows
-{
-    /// <summary>
-    /// Only so that the linked files' "using System.Windows;" compiles without WPF.
-    /// </summary>
-    internal class NoWpf
-    {
-    }
-}
