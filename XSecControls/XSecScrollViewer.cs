@@ -14,15 +14,12 @@ namespace XSecControls
 
         public Brush ScrollBarThumbColor
         {
-            get { return (Brush)GetValue(ScrollThumbColorProperty); }
-            set { SetValue(ScrollThumbColorProperty, value); }
+            get { return (Brush)GetValue(ScrollBarThumbColorProperty); }
+            set { SetValue(ScrollBarThumbColorProperty, value); }
         }
 
-        /// <summary>
-        /// Registered as ScrollBarThumbColor; XAML and bindings use that name, not the field's.
-        /// </summary>
-        public static readonly DependencyProperty ScrollThumbColorProperty =
-            DependencyProperty.Register("ScrollBarThumbColor",
+        public static readonly DependencyProperty ScrollBarThumbColorProperty =
+            DependencyProperty.Register(nameof(ScrollBarThumbColor),
             typeof(Brush), typeof(XSecScrollViewer),
             new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(102, 102, 102)), FrameworkPropertyMetadataOptions.AffectsRender));
     }
