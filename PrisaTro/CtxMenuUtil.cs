@@ -18,11 +18,11 @@ namespace PrisaTro
         /// </summary>
         public static bool CheckCtxMenu()
         {
-            using (var _Key = Registry.ClassesRoot.OpenSubKey(FileCtxMenuPath))
+            using (var fileKey = Registry.ClassesRoot.OpenSubKey(FileCtxMenuPath))
             {
                 using (var dirKey = Registry.ClassesRoot.OpenSubKey(FolderCtxMenuPath))
                 {
-                    return _Key != null || dirKey != null;
+                    return fileKey != null || dirKey != null;
                 }
             }
         }
@@ -64,17 +64,17 @@ namespace PrisaTro
 
         private static void CreateRegistryKey(string path, string iconPath)
         {
-            using (var _Key = Registry.ClassesRoot.CreateSubKey(path, true))
+            using (var key = Registry.ClassesRoot.CreateSubKey(path, true))
             {
                 // The caption comes from the loaded language, so the language dictionary must be
                 // in place first.
-                _Key.SetValue(null, App.GetString("CtxMenuDescription"), RegistryValueKind.String);
-                _Key.SetValue("Icon", iconPath, RegistryValueKind.String);
-                using (var _Command = Registry.ClassesRoot.CreateSubKey(path + CommandSubKey, true))
+                key.SetValue(null, App.GetString("CtxMenuDescription"), RegistryValueKind.String);
+                key.SetValue("Icon", iconPath, RegistryValueKind.String);
+                using (var commandKey = Registry.ClassesRoot.CreateSubKey(path + CommandSubKey, true))
                 {
                     // The quoted exe path and "%1" keep paths with spaces whole, and Explorer puts
                     // the clicked item in place of %1.
-                    _Command.SetValue(null, "\"" + App.ProgramPath + @"PrisaTro.exe"" ""%1""", RegistryValueKind.String);
+                    commandKey.SetValue(null, "\"" + App.ProgramPath + @"PrisaTro.exe"" ""%1""", RegistryValueKind.String);
                 }
             }
         }

@@ -195,18 +195,18 @@ namespace PrisaTro
                 using var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
                 streamW.SetLength(0);
                 var bytesIn = new byte[100];
-                long lTime = 0;
+                long lTotalRead = 0;
                 var lStreamSize = streamR.Length;
                 var lRead = 0;
                 var des = new DESCryptoServiceProvider(); //des加密服务提供者
                 using var encStream =
                     new CryptoStream(streamW, des.CreateEncryptor(sKey, mIv), CryptoStreamMode.Write); //声明一个加密数据流
 
-                while (lTime < lStreamSize)
+                while (lTotalRead < lStreamSize)
                 {
                     lRead = streamR.Read(bytesIn, 0, 100);
                     encStream.Write(bytesIn, 0, lRead);
-                    lTime = lTime + lRead;
+                    lTotalRead = lTotalRead + lRead;
                 }
 
                 encStream.Close();
@@ -229,17 +229,17 @@ namespace PrisaTro
                 using var streamW = new FileStream(outFile, FileMode.OpenOrCreate, FileAccess.Write);
                 streamW.SetLength(0);
                 var bytesIn = new byte[100];
-                long lTime = 0;
+                long lTotalRead = 0;
                 var lStreamSize = streamR.Length;
                 var lRead = 0;
                 var des = new DESCryptoServiceProvider(); //des加密服务提供者
                 using var encStream = new CryptoStream(streamW, des.CreateDecryptor(sKey, mIv), CryptoStreamMode.Write); //声明一个解密数据流
 
-                while (lTime < lStreamSize)
+                while (lTotalRead < lStreamSize)
                 {
                     lRead = streamR.Read(bytesIn, 0, 100);
                     encStream.Write(bytesIn, 0, lRead);
-                    lTime = lTime + lRead;
+                    lTotalRead = lTotalRead + lRead;
                 }
 
                 encStream.Close();

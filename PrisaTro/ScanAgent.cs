@@ -116,7 +116,7 @@ namespace PrisaTro
             {
                 engines.Add(new RisingAntivirusEngine());
             }
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < engineConfigs.Length; i++)
             {
                 engineConfigs[i] = new EngineConfig();
                 engineConfigs[i].BeldaLinAntivirusEngineConfig = new BeldaLinAntivirusEngineConfig();
@@ -379,8 +379,7 @@ namespace PrisaTro
                 if (info.ScanProgressState == (int)ScanProgressState.Stopped
                     && ScanSearchTask.IsAlive && !taskCancellationTokenSource.IsCancellationRequested)
                 {
-                    if (!taskCancellationTokenSource.IsCancellationRequested)
-                        taskCancellationTokenSource.Cancel();
+                    taskCancellationTokenSource.Cancel();
                 }
                 Thread.Sleep(1000);
             }
@@ -444,10 +443,10 @@ namespace PrisaTro
         }
 
         /// <summary>
-        /// Adds files under filePath to the bag and raises totFileCount. callback is raised once
-        /// per top-level call (step 0), and only after its whole tree is walked.
+        /// Adds files under filePath to the bag and raises totFileCount. searchedTargets is raised
+        /// once per top-level call (step 0), and only after its whole tree is walked.
         /// </summary>
-        private static void SearchFiles(ConcurrentBag<(int, string)> targetFileList, string filePath, int step, ref int callback, ref object lockObj, ref int totFileCount, CancellationToken cancellationToken)
+        private static void SearchFiles(ConcurrentBag<(int, string)> targetFileList, string filePath, int step, ref int searchedTargets, ref object lockObj, ref int totFileCount, CancellationToken cancellationToken)
         {
             if (cancellationToken.IsCancellationRequested) return;
             // Each pair of '?' encloses a variable name, so "?TEMP?" becomes the value of TEMP.
@@ -518,7 +517,7 @@ namespace PrisaTro
                     {
                         foreach (var i in Directory.GetDirectories(filePath))
                         {
-                            SearchFiles(targetFileList, i, step + 1, ref callback, ref lockObj, ref totFileCount, cancellationToken);
+                            SearchFiles(targetFileList, i, step + 1, ref searchedTargets, ref lockObj, ref totFileCount, cancellationToken);
                         }
                     }
                     catch (Exception) { }
@@ -532,7 +531,7 @@ namespace PrisaTro
             {
                 lock (lockObj)
                 {
-                    callback++;
+                    searchedTargets++;
                 }
             }
         }

@@ -35,10 +35,10 @@ namespace PrisaTro
 		public static void Set<T>(string section, string property, T value)
 		{
 			var sectionValue = type.GetProperty(section)?.GetValue(XSecSettings);
-			var propertyValue = sectionValue?.GetType().GetProperty(property);
+			var propertyInfo = sectionValue?.GetType().GetProperty(property);
 			// An unknown name changes nothing, yet the whole settings object is still written back
 			// to disk.
-			propertyValue?.SetValue(sectionValue, Convert.ChangeType(value, propertyValue.PropertyType));
+			propertyInfo?.SetValue(sectionValue, Convert.ChangeType(value, propertyInfo.PropertyType));
 
 			var jSettings = JObject.FromObject(XSecSettings);
 			File.WriteAllText(ProgramSettingsPath, jSettings.ToString());
