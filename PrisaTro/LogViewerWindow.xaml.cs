@@ -17,7 +17,7 @@ namespace PrisaTro
     /// </summary>
     public partial class LogViewerWindow : Window
     {
-        private readonly static object _object = new object();
+        private readonly static object _instanceLock = new object();
         public static LogViewerWindow instanceLogViewerWindow;
         private readonly ObservableCollection<LogsEventSetInfo> _logsEventSetsList;
         public LogViewerWindow()
@@ -100,7 +100,7 @@ namespace PrisaTro
         {
             if (instanceLogViewerWindow == null)
             {
-                lock (_object)
+                lock (_instanceLock)
                 {
                     if (instanceLogViewerWindow == null)
                     {
@@ -132,8 +132,7 @@ namespace PrisaTro
         }
         private void LvLogView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            object item = LvLogView.SelectedItem;
-            if (item is LogsEventSetInfo eventSet)
+            if (LvLogView.SelectedItem is LogsEventSetInfo eventSet)
             {
                 string content = string.Empty;
                 using (new WriterGuard(LogsHelper.DataBaseLock))
@@ -212,11 +211,11 @@ namespace PrisaTro
             {
                 // The writer lock is held until the save completes, so no reader sees a
                 // half-removed entry.
-                using (var writer = new WriterGuard(LogsHelper.DataBaseLock))
+                using (new WriterGuard(LogsHelper.DataBaseLock))
                 {
-                    foreach (object wareObj in LvLogView.SelectedItems)
+                    foreach (object selectedItem in LvLogView.SelectedItems)
                     {
-                        if (wareObj is LogsEventSetInfo eventSet)
+                        if (selectedItem is LogsEventSetInfo eventSet)
                         {
                             // Both tables are cleared by Guid so that no details are left without
                             // a summary.

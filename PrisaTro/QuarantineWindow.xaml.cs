@@ -48,7 +48,7 @@ namespace PrisaTro
     {
         public static QuarantineWindow instanceQuarantineWindow;
         private readonly ObservableCollection<QuarantineGridInfo> _objQuarantineGridInfo = new ObservableCollection<QuarantineGridInfo>();
-        private static readonly object Object = new object();
+        private static readonly object _instanceLock = new object();
 
         public QuarantineWindow()
         {
@@ -63,7 +63,7 @@ namespace PrisaTro
             //GetInstance单例模式
             if (instanceQuarantineWindow == null)
             {
-                lock (Object)
+                lock (_instanceLock)
                 {
                     if (instanceQuarantineWindow == null)
                         instanceQuarantineWindow = new QuarantineWindow();

@@ -156,7 +156,7 @@ namespace PrisaTro
                 }
                 else
                 {
-                    LanguageList.Add(new SettingsPage.SettingInfo(lang.Code, App.GetString(lang.Key)));
+                    LanguageList.Add(new SettingInfo(lang.Code, App.GetString(lang.Key)));
                 }
             }
         }

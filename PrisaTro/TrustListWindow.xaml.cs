@@ -25,7 +25,7 @@ namespace PrisaTro
         /// <summary>
         /// Lock object for creating the single instance in GetInstance.
         /// </summary>
-        private static readonly object _object = new object();
+        private static readonly object _instanceLock = new object();
         /// <summary>
         /// 加载锁
         /// </summary>
@@ -95,7 +95,7 @@ namespace PrisaTro
         {
             if(instanceTrustListWindow is null)
             {
-                lock(_object)
+                lock(_instanceLock)
                 {
                     // Checked again inside the lock so that two callers cannot both create a
                     // window.
@@ -151,7 +151,7 @@ namespace PrisaTro
             FileTrustInfo? item = (FileTrustInfo?)LvTrustListView.SelectedItem;
             if(item is not null)
             {
-                await TrustList.RemoveFileTrustListItem((string)item.FilePath, (string)item.FileSHA1);
+                await TrustList.RemoveFileTrustListItem(item.FilePath, item.FileSHA1);
             }
         }
 
@@ -173,9 +173,7 @@ namespace PrisaTro
                 if (ImportCount == -1) MessageBox.Show(App.GetString("TrustListWindowImportFailed"), App.GetString("Warning"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 else
                 {
-                    StringBuilder sb = new StringBuilder();
-                    sb.AppendFormat(App.GetString("TrustListWindowImportSuccess"), ImportCount);
-                    MessageBox.Show(sb.ToString(), App.GetString("Notice"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(string.Format(App.GetString("TrustListWindowImportSuccess"), ImportCount), App.GetString("Notice"), MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
         }
